@@ -1,0 +1,15 @@
+using Halfling.Timing;
+
+namespace Halfling.Audio.XA2
+{
+	internal abstract class XA2BaseSoundInstance : BaseSoundInstance
+	{
+		internal abstract void UpdateState(Time dt);
+
+		internal abstract void UpdateVoiceSpeed(bool updatePlaying);
+
+		internal virtual void UpdateBuffers()
+		{
+		}
+	}
+}

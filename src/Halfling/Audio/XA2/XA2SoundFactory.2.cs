@@ -1,0 +1,42 @@
+using System.IO;
+using Halfling.Logging;
+using Halfling.Utility;
+
+namespace Halfling.Audio.XA2
+{
+	internal partial class XA2SoundFactory : SoundFactory
+	{
+		public override Sound LoadSound(CreationParameters createParams, string filePath, bool stream)
+		{
+			createParams.UniqueIdent = IO.GetCanonicalPath(filePath);
+
+			if (FilePath.GetExtension(filePath) == ".ogg")
+			{
+				if (!stream)
+				{
+					return new XA2SimpleSound(OpenVorbis(filePath), createParams, true);
+				}
+				else
+				{
+					return new XA2StreamingSound(OpenVorbis(filePath), createParams, true);
+				}
+			}
+			else
+			{
+				if (!stream)
+				{
+					return new XA2SimpleSound(new SoundStream(new FileStream(filePath, FileMode.Open, FileAccess.Read,
+							FileShare.Read, 1 << 16, FileOptions.SequentialScan)), createParams, true);
+				}
+				else
+				{
+					// SoundStream is not thread safe; concurrency may cause an issue with multiple streaming sounds
+					// sharing a single stream
+					var ss = new SoundStream(new FileStream(filePath, FileMode.Open, FileAccess.Read,
+							FileShare.Read, 1 << 16, FileOptions.SequentialScan));
+					return new XA2StreamingSound(ss, createParams, true);
+				}
+			}
+		}
+	}
+}
