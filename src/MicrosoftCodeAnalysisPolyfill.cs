@@ -4,7 +4,7 @@ namespace Microsoft.CodeAnalysis
 	// .NET framework <4.6 - as of 2021, there's still no proper solution for this.
 	// see: https://developercommunity.visualstudio.com/t/buildoptionsembedanalyzersource-in-cproj-results-in/1203370#T-N1264707
 	#pragma warning disable 0436
-	[System.AttributeUsage(System.AttributeTargets.Assembly | System.AttributeTargets.Class | System.AttributeTargets.Struct | System.AttributeTargets.Method | System.AttributeTargets.Constructor, Inherited = false, AllowMultiple = false)]
+	[System.AttributeUsage(System.AttributeTargets.All, Inherited = false, AllowMultiple = false)]
 	internal sealed class EmbeddedAttribute : System.Attribute{}
 	#pragma warning restore 0436
 }

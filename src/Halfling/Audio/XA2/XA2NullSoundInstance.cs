@@ -3,6 +3,9 @@ using Halfling.Timing;
 
 namespace Halfling.Audio.XA2
 {
+	/// <summary>
+	/// Sound instance to be returned from XA2AudioManager.Play when XAudio2 is busted.
+	/// </summary>
 	internal class XA2NullSoundInstance : XA2BaseSoundInstance
 	{
 		private readonly XA2AudioManager _aud;

@@ -1,16 +1,15 @@
 using System.IO;
 using Halfling.Logging;
-using Halfling.Utility;
 
 namespace Halfling.Audio.XA2
 {
 	internal partial class XA2SoundFactory : SoundFactory
 	{
-		public override Sound LoadSound(CreationParameters createParams, string filePath, bool stream)
+		public override Sound LoadSound(Sound.CreationParameters createParams, string filePath, bool stream)
 		{
-			createParams.UniqueIdent = IO.GetCanonicalPath(filePath);
+			createParams.UniqueIdent = System.IO.Path.GetFullPath(filePath);
 
-			if (FilePath.GetExtension(filePath) == ".ogg")
+			if (Path.GetExtension(filePath) == ".ogg")
 			{
 				if (!stream)
 				{

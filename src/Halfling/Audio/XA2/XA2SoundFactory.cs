@@ -4,7 +4,7 @@ using Halfling.Timing;
 
 namespace Halfling.Audio.XA2
 {
-	internal class XA2SoundFactory : SoundFactory
+	internal partial class XA2SoundFactory : SoundFactory
 	{
 		protected override Sound CreateSound(SoundStream stream, bool ownsStream, AbsolutePath filepath, StreamingMode streamingMode)
 		{

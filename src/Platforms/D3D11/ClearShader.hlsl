@@ -1,0 +1,25 @@
+// Fills the drawn area with the vertex colour.
+struct VertexIn
+{
+	float3 Position : POSITION;
+	float4 Color : COLOR;
+};
+
+struct PixelIn
+{
+	float4 Position : SV_POSITION;
+	float4 Color : COLOR;
+};
+
+PixelIn vert(VertexIn input)
+{
+	PixelIn output;
+	output.Position = float4(input.Position, 1);
+	output.Color = input.Color;
+	return output;
+}
+
+float4 pix(PixelIn input) : SV_TARGET
+{
+	return input.Color;
+}
