@@ -54,7 +54,7 @@ namespace SharpDX.XAudio2
 		{
 			if (FailCreation)
 			{
-				throw new SharpDXException(Result.Fail, "No audio device.");
+				throw new SharpDXException(new ResultDescriptor(Result.Fail, "XAudio2", "E_FAIL", "Fail", "No audio device."));
 			}
 		}
 	}
