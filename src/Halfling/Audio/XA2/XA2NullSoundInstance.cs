@@ -146,7 +146,7 @@ namespace Halfling.Audio.XA2
 					return; 
 				}
 
-				Position += Speed * _audioGroup.TotalSpeed * (float)dt;
+				p_position += Speed * _audioGroup.TotalSpeed * (float)dt;
 				if (Position > Sound.Duration)
 				{
 					if (Loop)
@@ -155,7 +155,7 @@ namespace Halfling.Audio.XA2
 					}
 					else
 					{
-						Position = Sound.Duration;
+						p_position = Sound.Duration;
 						InvokePositionCallbacks(_prevPosition, Time.MaxValue);
 						Stop();
 					}
