@@ -294,7 +294,7 @@ namespace Halfling.Audio.XA2
 				
 				// Clamp buffered samples to total stream length if we're not looping.
 				if(!Loop)
-					totalBufferedSamples = Mathx.Min(totalBufferedSamples, _sound.TotalSamples - pos);
+					totalBufferedSamples = Mathx.Min(totalBufferedSamples, _sound.TotalSamples - GetSamplePosition());
 
 				// Buffer the audio.
 				int bufferedSamples = (int)(_totalSubmittedSamples - samplesPlayed);
