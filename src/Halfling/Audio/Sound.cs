@@ -28,7 +28,6 @@ namespace Halfling.Audio
 			{
 				FilePath = filePath;
 				StreamingMode = streamingMode;
-				UniqueIdent = null;
 			}
 		}
 
