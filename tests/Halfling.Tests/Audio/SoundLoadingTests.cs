@@ -17,7 +17,9 @@ namespace Halfling.Tests.Audio
 		public void LoadsWavFiles(short format, bool stream)
 		{
 			using var aud = new XA2AudioManager();
-			var sound = aud.Sounds.LoadSound(WavFile(8000, 0.5f, format), stream);
+			string path = WavFile(8000, 0.5f, format);
+			var sound = aud.Sounds.LoadSound(path, stream);
+			Assert.Equal(path, sound.Parameters.UniqueIdent);
 			Assert.Equal(0.5f, (float) sound.Duration, 3);
 			var wf = stream ? ((XA2StreamingSound) sound).Format : ((XA2SimpleSound) sound).Format;
 			Assert.Equal(format == 3 ? WaveFormatEncoding.IeeeFloat : WaveFormatEncoding.Pcm, wf.Encoding);
