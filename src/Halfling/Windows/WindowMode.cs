@@ -1,0 +1,9 @@
+namespace Halfling.Windows
+{
+	public enum WindowMode
+	{
+		WINDOWED,
+		BORDERLESS,
+		FULLSCREEN
+	}
+}
