@@ -1,8 +1,14 @@
 // Fills the drawn area with the vertex colour.
+cbuffer Constants
+{
+	float4x4 Transform;
+};
+
 struct VertexIn
 {
 	float3 Position : POSITION;
 	float4 Color : COLOR;
+	float2 TexCoord : TEXCOORD;
 };
 
 struct PixelIn
@@ -14,7 +20,7 @@ struct PixelIn
 PixelIn vert(VertexIn input)
 {
 	PixelIn output;
-	output.Position = float4(input.Position, 1);
+	output.Position = mul(Transform, float4(input.Position, 1));
 	output.Color = input.Color;
 	return output;
 }

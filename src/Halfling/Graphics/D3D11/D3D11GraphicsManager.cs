@@ -96,7 +96,7 @@ namespace Halfling.Graphics.D3D11
 			win.SwapChainResized += OnSwapChainResized;
 			_canDraw = true;
 
-			using (var whiteTexData = new TextureData(new IntVector2D(1, 1), 1, TextureFormat.Rgba32))
+			using (var whiteTexData = new TextureData(new IntVector2D(1, 1), 1, TextureFormat.BGRA8))
 			{
 				whiteTexData[0, 0, 0] = IntColor.White;
 				_whiteTex = Textures.Create(whiteTexData, TextureSampleMode.Linear, TextureUVMode.Clamp, TextureUVMode.Clamp);
@@ -797,7 +797,7 @@ namespace Halfling.Graphics.D3D11
 					using var output = Window.SwapChain.ContainingOutput;
 					output.CopyDisplaySurfaceTo(stagingSurface);
 					var texData = Context.MapSubresource(stagingTex, 0, MapMode.Read, MapFlags.None);
-					ret = new TextureData(backBufDesc.Width, backBufDesc.Height, 1, TextureFormat.Rgba32);
+					ret = new TextureData(backBufDesc.Width, backBufDesc.Height, 1, TextureFormat.BGRA8);
 					ret.GetMipLevelData(0, out var buf, out _, out _, out var bpr);
 					TextureData.CopyRect(texData.DataPointer,
 					                     texData.RowPitch,
@@ -820,7 +820,7 @@ namespace Halfling.Graphics.D3D11
 					graphics.FillRectangle(Brushes.Red, (Rectangle)occRect);
 				}
 				using var lockedBits = BitmapLock.LockBitmap(shot, ImageLockMode.ReadOnly);
-				ret = new TextureData(shot.Width, shot.Height, 1, TextureFormat.Rgba32);
+				ret = new TextureData(shot.Width, shot.Height, 1, TextureFormat.BGRA8);
 				ret.GetMipLevelData(0, out var buf, out _, out _, out var bpr);
 				TextureData.CopyRect(lockedBits.Pointer,
 				                     lockedBits.Stride,
@@ -855,7 +855,7 @@ namespace Halfling.Graphics.D3D11
 				using var stagingTex = new Texture2D(Device, desc);
 				Context.CopyResource(Window.BackBuffer, stagingTex);
 				var data = Context.MapSubresource(stagingTex, 0, MapMode.Read, MapFlags.None);
-				var ret = new TextureData(backBufDesc.Width, backBufDesc.Height, 1, TextureFormat.Rgba32);
+				var ret = new TextureData(backBufDesc.Width, backBufDesc.Height, 1, TextureFormat.BGRA8);
 				ret.GetMipLevelData(0, out var buf, out _, out _, out var bpr);
 				TextureData.CopyRect(data.DataPointer,
 				                     data.RowPitch,

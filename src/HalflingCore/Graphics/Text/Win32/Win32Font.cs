@@ -390,7 +390,7 @@ internal class Win32Font : Font {
 		}
 		TextureData rtv;
 		using (BitmapLock lockBmp = BitmapLock.LockBitmap(bmp, ImageLockMode.ReadOnly)) {
-			rtv = new TextureData(lockBmp.Width, lockBmp.Height, 1, TextureFormat.RGBA8);
+			rtv = new TextureData(lockBmp.Width, lockBmp.Height, 1, TextureFormat.BGRA8);
 			lockBmp.CopyTo(rtv);
 		}
 		gfx.Dispose();

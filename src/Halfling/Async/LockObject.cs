@@ -1,0 +1,9 @@
+namespace Halfling.Async
+{
+	/// <summary>
+	/// An object used only to lock on.
+	/// </summary>
+	public sealed class LockObject
+	{
+	}
+}

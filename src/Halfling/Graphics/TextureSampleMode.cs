@@ -1,0 +1,11 @@
+namespace Halfling.Graphics
+{
+	/// <summary>
+	/// How a texture is sampled between texels.
+	/// </summary>
+	public enum TextureSampleMode
+	{
+		Point,
+		Linear
+	}
+}
