@@ -285,19 +285,24 @@ namespace Halfling.Graphics
 		}
 
 		/// <summary>
-		/// Makes the current shader current on the device, then gives it its textures (white when unset),
-		/// the other constant values set so far, and the transform.
+		/// Makes the current shader current on the device, then gives it the transform, its textures
+		/// (white when unset) and the other constant values set so far.
 		/// </summary>
 		private void OnShaderChanged()
 		{
 			OnStateChanged(RenderStateProperty.Shader);
-			var constants = CurrentShader!.Constants;
+			var shader = CurrentShader!;
+			if (shader.TryGetConstant(TransformID, ShaderConstantType.Matrix, out var transform))
+			{
+				transform._value = _transform;
+				transform._hasValue = true;
+			}
+			var constants = shader.Constants;
 			for (int i = 0; i < constants.Count; i++)
 			{
 				if (constants[i]._hasValue || constants[i].Type == ShaderConstantType.Texture)
 					ApplyConstant(constants[i]);
 			}
-			SetTransformConstant();
 		}
 
 		private void SetTransformConstant()
