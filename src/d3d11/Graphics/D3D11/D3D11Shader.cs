@@ -439,6 +439,35 @@ namespace Halfling.Graphics.D3D11 {
             }
         }
 
+        /// <summary>
+        /// The constant type of a cbuffer variable, or null when it has none; a float4 whose name ends in "Color" is a colour.
+        /// </summary>
+        private static ShaderConstantType? GetConstantType(ShaderReflectionVariable v) {
+            using (ShaderReflectionType t = v.GetVariableType()) {
+                ShaderTypeDescription d = t.Description;
+                if (d.ElementCount > 0) {
+                    return null;
+                }
+                if (d.Class == ShaderVariableClass.Scalar) {
+                    switch (d.Type) {
+                        case ShaderVariableType.Bool: return ShaderConstantType.Bool;
+                        case ShaderVariableType.Int: return ShaderConstantType.Int;
+                        case ShaderVariableType.Float: return ShaderConstantType.Float;
+                    }
+                } else if (d.Class == ShaderVariableClass.Vector && d.Type == ShaderVariableType.Float) {
+                    switch (d.ColumnCount) {
+                        case 2: return ShaderConstantType.Vector2D;
+                        case 3: return ShaderConstantType.Vector3D;
+                        case 4: return v.Description.Name.EndsWith("Color", StringComparison.OrdinalIgnoreCase) ? ShaderConstantType.Color : ShaderConstantType.Vector4D;
+                    }
+                } else if ((d.Class == ShaderVariableClass.MatrixColumns || d.Class == ShaderVariableClass.MatrixRows) && d.Type == ShaderVariableType.Float
+                        && d.RowCount == 4 && d.ColumnCount == 4) {
+                    return ShaderConstantType.Matrix;
+                }
+                return null;
+            }
+        }
+
         private CBufferState GetExistingCBufferState(string name) {
             for (int i = 0; i < _bufferStates.Count; i++) {
                 var bufState = _bufferStates[i];
