@@ -11,7 +11,7 @@ using SharpDX.Direct3D;
 
 namespace SharpDX.D3DCompiler
 {
-	[Flags] public enum ShaderFlags { None = 0, Debug = 1, SkipOptimization = 4, OptimizationLevel3 = 0x8000 }
+	[Flags] public enum ShaderFlags { None = 0, OptimizationLevel3 = 0x8000 }
 	[Flags] public enum EffectFlags { None = 0 }
 	public enum IncludeType { Local = 0, System = 1 }
 
@@ -52,16 +52,10 @@ namespace SharpDX.D3DCompiler
 		public static CompilationResult Compile(byte[] shaderSource, string entryPoint, string profile, ShaderFlags shaderFlags = ShaderFlags.None,
 		                                        EffectFlags effectFlags = EffectFlags.None, ShaderMacro[] defines = null, Include include = null, string sourceFileName = "unknown")
 		{
-			return Compile(Encoding.UTF8.GetString(shaderSource), entryPoint, profile, shaderFlags, effectFlags, defines, include, sourceFileName);
+			return Compile(Encoding.UTF8.GetString(shaderSource), entryPoint, profile, defines, include, sourceFileName, null);
 		}
 
-		public static CompilationResult Compile(string shaderSource, string entryPoint, string profile, ShaderFlags shaderFlags = ShaderFlags.None,
-		                                        EffectFlags effectFlags = EffectFlags.None, ShaderMacro[] defines = null, Include include = null, string sourceFileName = "unknown")
-		{
-			return Compile(shaderSource, entryPoint, profile, defines, include, sourceFileName, null);
-		}
-
-		// Without an include handler, #include "x" is looked up in the file's folder.
+		// Without an include handler, #include "x" is looked up in the file's folder (Compile then has no #include).
 		public static CompilationResult CompileFromFile(string fileName, string entryPoint, string profile, ShaderFlags shaderFlags = ShaderFlags.None,
 		                                                EffectFlags effectFlags = EffectFlags.None, ShaderMacro[] defines = null, Include include = null)
 		{
@@ -87,7 +81,7 @@ namespace SharpDX.D3DCompiler
 		{
 			var text = bytecode == null ? "" : Encoding.UTF8.GetString(bytecode);
 			if (!text.StartsWith(Magic))
-				throw new SharpDXException(Result.InvalidArg, "Not shader bytecode.");
+				throw Direct3D11.Errors.InvalidArg("Not shader bytecode.");
 			return text.Substring(Magic.Length).Split(new[] { '\n' }, 3);
 		}
 
@@ -95,7 +89,7 @@ namespace SharpDX.D3DCompiler
 		{
 			var parts = Parse(bytecode);
 			if (!parts[0].StartsWith(profilePrefix))
-				throw new SharpDXException(Result.InvalidArg, $"Bytecode of profile {parts[0]} given where {profilePrefix}* is needed.");
+				throw Direct3D11.Errors.InvalidArg($"Bytecode of profile {parts[0]} given where {profilePrefix}* is needed.");
 			return parts[1];
 		}
 
@@ -169,7 +163,7 @@ namespace SharpDX.D3DCompiler
 						if (include != null)
 							text = new StreamReader(stream = include.Open(arg.StartsWith("<") ? IncludeType.System : IncludeType.Local, name, parent)).ReadToEnd();
 						else
-							text = File.ReadAllText(path);
+							text = folder != null ? File.ReadAllText(path) : throw new FileNotFoundException(name);
 					}
 					catch (Exception)
 					{

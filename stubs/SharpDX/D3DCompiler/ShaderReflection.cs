@@ -10,7 +10,7 @@ using SharpDX.Direct3D;
 
 namespace SharpDX.D3DCompiler
 {
-	public enum ShaderInputType { ConstantBuffer = 0, TextureBuffer = 1, Texture = 2, Sampler = 3 }
+	public enum ShaderInputType { ConstantBuffer = 0, Texture = 2, Sampler = 3 }
 	public enum ShaderVariableClass { Scalar = 0, Vector = 1, MatrixRows = 2, MatrixColumns = 3, Object = 4, Struct = 5 }
 	public enum ShaderVariableType { Void = 0, Bool = 1, Int = 2, Float = 3, UInt = 19, Double = 39 }
 	public enum SystemValueType { Undefined = 0, Position = 1, ClipDistance = 2, CullDistance = 3, VertexID = 6, PrimitiveID = 7, InstanceID = 8, IsFrontFace = 9, Target = 64, Depth = 65, Coverage = 66 }
@@ -19,7 +19,7 @@ namespace SharpDX.D3DCompiler
 	public struct ShaderDescription { public int ConstantBuffers, BoundResources, InputParameters, OutputParameters; }
 	public struct ConstantBufferDescription { public string Name; public int VariableCount, Size; }
 	public struct ShaderVariableDescription { public string Name; public int StartOffset, Size; }
-	public struct ShaderTypeDescription { public ShaderVariableClass Class; public ShaderVariableType Type; public int RowCount, ColumnCount, ElementCount, MemberCount; public string Name; }
+	public struct ShaderTypeDescription { public ShaderVariableClass Class; public ShaderVariableType Type; public int RowCount, ColumnCount, ElementCount; }
 	public struct InputBindingDescription { public string Name; public ShaderInputType Type; public int BindPoint, BindCount; public ShaderResourceViewDimension Dimension; }
 	public struct ShaderParameterDescription
 	{
@@ -127,7 +127,7 @@ namespace SharpDX.D3DCompiler
 				if (binding.Name == name)
 					return binding;
 			}
-			throw new SharpDXException(Result.InvalidArg, $"No resource called '{name}' is bound.");
+			throw Direct3D11.Errors.InvalidArg($"No resource called '{name}' is bound.");
 		}
 
 		public ShaderParameterDescription GetInputParameterDescription(int index) => _inputs[index];
@@ -219,7 +219,7 @@ namespace SharpDX.D3DCompiler
 		private bool TryGetType(string typeName, string modifiers, out ShaderTypeDescription type, out int size)
 		{
 			typeName = typeName == "matrix" ? "float4x4" : typeName == "vector" ? "float4" : typeName;
-			type = new ShaderTypeDescription { Name = typeName, RowCount = 1, ColumnCount = 1 };
+			type = new ShaderTypeDescription { RowCount = 1, ColumnCount = 1 };
 			size = 0;
 			if (_structs.TryGetValue(typeName, out var members))
 			{
@@ -227,7 +227,6 @@ namespace SharpDX.D3DCompiler
 				foreach (var member in members)
 					Place(member, ref offset, out _, out _, out _);
 				type.Class = ShaderVariableClass.Struct;
-				type.MemberCount = members.Count;
 				size = offset;
 				return true;
 			}

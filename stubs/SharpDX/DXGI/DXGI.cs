@@ -9,21 +9,19 @@ namespace SharpDX.DXGI
 {
 	public enum Format
 	{
-		Unknown = 0, R32G32B32A32_Float = 2, R32G32B32_Float = 6, R32G32_Float = 16, R8G8B8A8_UNorm = 28, R8G8B8A8_UInt = 30,
-		R32_Float = 41, R32_UInt = 42, D24_UNorm_S8_UInt = 45, R16_UInt = 57, BC1_UNorm = 71, BC3_UNorm = 77, B8G8R8A8_UNorm = 87
+		Unknown = 0, R32G32B32A32_Float = 2, R32G32B32_Float = 6, R32G32_Float = 16, R32_Float = 41, D24_UNorm_S8_UInt = 45,
+		R16_UInt = 57, BC1_UNorm = 71, BC3_UNorm = 77, B8G8R8A8_UNorm = 87
 	}
 
-	[Flags] public enum Usage { ShaderInput = 0x10, RenderTargetOutput = 0x20, BackBuffer = 0x40 }
-	public enum SwapEffect { Discard = 0, Sequential = 1, FlipSequential = 3, FlipDiscard = 4 }
+	[Flags] public enum Usage { RenderTargetOutput = 0x20 }
+	public enum SwapEffect { Discard = 0 }
 	[Flags] public enum SwapChainFlags { None = 0, AllowModeSwitch = 2 }
-	[Flags] public enum PresentFlags { None = 0, Test = 1 }
-	[Flags] public enum DisplayModeEnumerationFlags { None = 0, Interlaced = 1, Scaling = 2 }
-	[Flags] public enum WindowAssociationFlags { None = 0, IgnoreAll = 1, IgnoreAltEnter = 2, IgnorePrintScreen = 4 }
+	[Flags] public enum PresentFlags { None = 0 }
+	[Flags] public enum DisplayModeEnumerationFlags { None = 0 }
 
 	public sealed class ResultCode
 	{
 		public static readonly ResultDescriptor NotFound = new ResultDescriptor(unchecked((int)0x887A0002), "SharpDX.DXGI", "DXGI_ERROR_NOT_FOUND", "NotFound");
-		public static readonly ResultDescriptor Unsupported = new ResultDescriptor(unchecked((int)0x887A0004), "SharpDX.DXGI", "DXGI_ERROR_UNSUPPORTED", "Unsupported");
 		public static readonly ResultDescriptor DeviceRemoved = new ResultDescriptor(unchecked((int)0x887A0005), "SharpDX.DXGI", "DXGI_ERROR_DEVICE_REMOVED", "DeviceRemoved");
 	}
 
@@ -61,48 +59,20 @@ namespace SharpDX.DXGI
 
 	public struct AdapterDescription { public string Description; }
 
-	public struct OutputDescription
-	{
-		public string DeviceName;
-		public RawRectangle DesktopBounds;
-		public RawBool IsAttachedToDesktop;
-	}
-
 	public class Factory : ComObject
 	{
-		private IntPtr _window;
-
-		public WindowAssociationFlags WindowAssociationFlags { get; private set; }
-		public Adapter[] Adapters => new[] { GetAdapter(0) };
-
-		public Adapter GetAdapter(int index) => index == 0 ? new Adapter1() : throw new SharpDXException(ResultCode.NotFound);
-		public int GetAdapterCount() => 1;
-		public IntPtr GetWindowAssociation() => _window;
-
-		public void MakeWindowAssociation(IntPtr windowHandle, WindowAssociationFlags flags)
-		{
-			_window = windowHandle;
-			WindowAssociationFlags = flags;
-		}
+		public Adapter GetAdapter(int index) => index == 0 ? new Adapter() : throw new SharpDXException(ResultCode.NotFound);
 	}
 
 	public class Factory1 : Factory
 	{
-		public Adapter1 GetAdapter1(int index) => (Adapter1)GetAdapter(index);
-		public int GetAdapterCount1() => GetAdapterCount();
 	}
 
 	public class Adapter : ComObject
 	{
 		public AdapterDescription Description => new AdapterDescription { Description = "SharpDX stand-in adapter (process memory, no rasterisation)" };
-		public Output[] Outputs => new[] { GetOutput(0) };
 
 		public Output GetOutput(int index) => index == 0 ? new Output() : throw new SharpDXException(ResultCode.NotFound);
-		public int GetOutputCount() => 1;
-	}
-
-	public class Adapter1 : Adapter
-	{
 	}
 
 	/// <summary>The one display; it shows the bytes of the last presented back buffer.</summary>
@@ -119,22 +89,9 @@ namespace SharpDX.DXGI
 		private static byte[] _screen = new byte[0];
 		private static int _screenPitch, _screenRows;
 
-		public OutputDescription Description => new OutputDescription { DeviceName = @"\\.\DISPLAY1", DesktopBounds = new RawRectangle(0, 0, 1920, 1080), IsAttachedToDesktop = true };
-
 		public ModeDescription[] GetDisplayModeList(Format format, DisplayModeEnumerationFlags flags)
 		{
-			if (format != Format.B8G8R8A8_UNorm && format != Format.R8G8B8A8_UNorm)
-				return new ModeDescription[0];
-			return Modes.Select(m => new ModeDescription(m.Width, m.Height, m.RefreshRate, format)).ToArray();
-		}
-
-		public void FindClosestMatchingMode(ComObject concernedDevice, ModeDescription modeToMatch, out ModeDescription closestMatch)
-		{
-			float Rate(Rational r) => r.Denominator == 0 ? 0 : (float)r.Numerator / r.Denominator;
-			closestMatch = GetDisplayModeList(modeToMatch.Format == Format.Unknown ? Format.B8G8R8A8_UNorm : modeToMatch.Format, 0)
-				.OrderBy(m => Math.Abs(m.Width - modeToMatch.Width) + Math.Abs(m.Height - modeToMatch.Height))
-				.ThenBy(m => modeToMatch.RefreshRate.Denominator == 0 ? 0 : Math.Abs(Rate(m.RefreshRate) - Rate(modeToMatch.RefreshRate)))
-				.First();
+			return format == Format.B8G8R8A8_UNorm ? Modes.Select(m => new ModeDescription(m.Width, m.Height, m.RefreshRate, format)).ToArray() : new ModeDescription[0];
 		}
 
 		public void CopyDisplaySurfaceTo(Surface destination)
@@ -168,7 +125,6 @@ namespace SharpDX.DXGI
 		public SwapChainDescription Description => _desc;
 		public bool IsFullScreen { get; set; }
 		public Output ContainingOutput => new Output();
-		public int LastPresentCount { get; private set; }
 
 		public SwapChain(Factory factory, ComObject device, SwapChainDescription description)
 		{
@@ -183,11 +139,7 @@ namespace SharpDX.DXGI
 
 		public Result Present(int syncInterval, PresentFlags flags)
 		{
-			if ((flags & PresentFlags.Test) == 0)
-			{
-				Output.Show(_backBuffer);
-				LastPresentCount++;
-			}
+			Output.Show(_backBuffer);
 			return Result.Ok;
 		}
 
@@ -238,7 +190,7 @@ namespace SharpDX.DXGI
 				.Select(a => a.GetType("System.Windows.Forms.Control")).FirstOrDefault(t => t != null);
 			var control = controlType?.GetMethod("FromHandle").Invoke(null, new object[] { handle });
 			if (control == null)
-				throw new SharpDXException(Result.InvalidArg, "The output handle is not a window.");
+				throw Direct3D11.Errors.InvalidArg("The output handle is not a window.");
 			return (System.Drawing.Size)controlType.GetProperty("ClientSize").GetValue(control);
 		}
 	}

@@ -8,30 +8,19 @@ using SharpDX.DXGI;
 
 namespace SharpDX.Direct3D11
 {
+	internal static class Errors
+	{
+		// SharpDXException(Result, string) looks the code up with a Windows-only call; a full descriptor does not.
+		public static SharpDXException InvalidArg(string message) => new SharpDXException(new ResultDescriptor(Result.InvalidArg.Result, "General", "E_INVALIDARG", "InvalidArg", message));
+	}
+
 	public class Device : ComObject
 	{
-		public FeatureLevel FeatureLevel { get; }
-		public DeviceCreationFlags CreationFlags { get; }
+		public FeatureLevel FeatureLevel => FeatureLevel.Level_11_0;
 		public DeviceContext ImmediateContext { get; } = new DeviceContext();
 
-		public Device(DriverType driverType, DeviceCreationFlags flags = DeviceCreationFlags.None, params FeatureLevel[] featureLevels)
-			: this(flags, featureLevels)
+		public Device(Adapter adapter, DeviceCreationFlags flags)
 		{
-		}
-
-		public Device(Adapter adapter, DeviceCreationFlags flags = DeviceCreationFlags.None, params FeatureLevel[] featureLevels)
-			: this(flags, featureLevels)
-		{
-		}
-
-		// The stand-in supports feature levels up to 11_0 and takes the first requested one it supports.
-		private Device(DeviceCreationFlags flags, FeatureLevel[] featureLevels)
-		{
-			var levels = featureLevels == null || featureLevels.Length == 0 ? new[] { FeatureLevel.Level_11_0 } : featureLevels;
-			if (!levels.Any(l => l <= FeatureLevel.Level_11_0))
-				throw new SharpDXException(DXGI.ResultCode.Unsupported);
-			FeatureLevel = levels.First(l => l <= FeatureLevel.Level_11_0);
-			CreationFlags = flags;
 		}
 
 		public int CheckMultisampleQualityLevels(Format format, int sampleCount) => sampleCount == 1 || sampleCount == 2 || sampleCount == 4 || sampleCount == 8 ? 1 : 0;
@@ -48,8 +37,6 @@ namespace SharpDX.Direct3D11
 		{
 			_swapChainOwned = swapChainOwned;
 		}
-
-		public static T FromSwapChain<T>(SwapChain swapChain, int index) where T : ComObject => swapChain.GetBackBuffer<T>(index);
 
 		internal int SubresourceCount => _memory.Length;
 
@@ -167,18 +154,6 @@ namespace SharpDX.Direct3D11
 		{
 		}
 
-		public static Buffer Create<T>(Device device, BindFlags bindFlags, T[] data, int sizeInBytes = 0, ResourceUsage usage = ResourceUsage.Default,
-		                               CpuAccessFlags accessFlags = CpuAccessFlags.None, ResourceOptionFlags optionFlags = ResourceOptionFlags.None, int structureByteStride = 0) where T : struct
-		{
-			return Create(device, data, new BufferDescription(sizeInBytes == 0 ? Utilities.SizeOf<T>() * data.Length : sizeInBytes, usage, bindFlags, accessFlags, optionFlags, structureByteStride));
-		}
-
-		public static Buffer Create<T>(Device device, BindFlags bindFlags, ref T data, int sizeInBytes = 0, ResourceUsage usage = ResourceUsage.Default,
-		                               CpuAccessFlags accessFlags = CpuAccessFlags.None, ResourceOptionFlags optionFlags = ResourceOptionFlags.None, int structureByteStride = 0) where T : struct
-		{
-			return Create(device, bindFlags, new[] { data }, sizeInBytes, usage, accessFlags, optionFlags, structureByteStride);
-		}
-
 		public static Buffer Create<T>(Device device, T[] data, BufferDescription description) where T : struct
 		{
 			var buffer = new Buffer(device, description);
@@ -201,11 +176,6 @@ namespace SharpDX.Direct3D11
 			for (int i = 0; i < Math.Min(data.Length, SubresourceCount); i++)
 				if (data[i].DataPointer != IntPtr.Zero)
 					Write(i, data[i].DataPointer, data[i].RowPitch, null);
-		}
-
-		public Texture2D(Device device, Texture2DDescription description, params DataRectangle[] data)
-			: this(device, description, data.Select(r => new DataBox(r.DataPointer, r.Pitch, 0)).ToArray())
-		{
 		}
 
 		internal Texture2D(Texture2DDescription description, bool swapChainOwned) : base(swapChainOwned)
@@ -330,7 +300,7 @@ namespace SharpDX.Direct3D11
 					var p = reflection.GetInputParameterDescription(i);
 					if (p.SystemValueType == SystemValueType.Undefined
 					 && !elements.Any(e => string.Equals(e.SemanticName, p.SemanticName, StringComparison.OrdinalIgnoreCase) && e.SemanticIndex == p.SemanticIndex))
-						throw new SharpDXException(Result.InvalidArg, $"The input layout has no element for the vertex shader input {p.SemanticName}{p.SemanticIndex}.");
+						throw Errors.InvalidArg($"The input layout has no element for the vertex shader input {p.SemanticName}{p.SemanticIndex}.");
 				}
 			}
 			Elements = elements;

@@ -22,13 +22,6 @@ namespace SharpDX.Direct3D11
 
 		public DataBox MapSubresource(Resource resource, int subresource, MapMode mode, MapFlags flags) => resource.GetBox(subresource);
 
-		public DataBox MapSubresource(Resource resource, int subresource, MapMode mode, MapFlags flags, out DataStream stream)
-		{
-			var box = resource.GetBox(subresource);
-			stream = new DataStream(box.DataPointer, box.SlicePitch, true, true);
-			return box;
-		}
-
 		public void UnmapSubresource(Resource resource, int subresource)
 		{
 		}
@@ -36,23 +29,6 @@ namespace SharpDX.Direct3D11
 		public void UpdateSubresource(DataBox source, Resource resource, int subresource = 0, ResourceRegion? region = null)
 		{
 			resource.Write(subresource, source.DataPointer, source.RowPitch, region);
-		}
-
-		public void UpdateSubresource<T>(T[] data, Resource resource, int subresource = 0, int rowPitch = 0, int depthPitch = 0, ResourceRegion? region = null) where T : struct
-		{
-			Utilities.Pin(data, p => resource.Write(subresource, p, rowPitch, BufferRegion<T>(resource, data.Length, region)));
-		}
-
-		public void UpdateSubresource<T>(ref T data, Resource resource, int subresource = 0, int rowPitch = 0, int depthPitch = 0, ResourceRegion? region = null) where T : struct
-		{
-			var r = BufferRegion<T>(resource, 1, region);
-			Utilities.Pin(ref data, p => resource.Write(subresource, p, rowPitch, r));
-		}
-
-		// Without a region, a buffer takes only the bytes the data has.
-		private static ResourceRegion? BufferRegion<T>(Resource resource, int count, ResourceRegion? region) where T : struct
-		{
-			return region ?? (resource is Buffer ? new ResourceRegion(0, 0, 0, Utilities.SizeOf<T>() * count, 1, 1) : (ResourceRegion?)null);
 		}
 
 		public void CopyResource(Resource source, Resource destination)
@@ -76,9 +52,6 @@ namespace SharpDX.Direct3D11
 			{
 				case Format.B8G8R8A8_UNorm:
 					texel = new[] { U(colorRGBA.B), U(colorRGBA.G), U(colorRGBA.R), U(colorRGBA.A) };
-					break;
-				case Format.R8G8B8A8_UNorm:
-					texel = new[] { U(colorRGBA.R), U(colorRGBA.G), U(colorRGBA.B), U(colorRGBA.A) };
 					break;
 				case Format.R32G32B32A32_Float:
 					texel = new[] { colorRGBA.R, colorRGBA.G, colorRGBA.B, colorRGBA.A }.SelectMany(BitConverter.GetBytes).ToArray();
@@ -107,16 +80,7 @@ namespace SharpDX.Direct3D11
 
 		public void DrawIndexed(int indexCount, int startIndexLocation, int baseVertexLocation)
 		{
-			Record(new DrawCall { Indexed = true, IndexCount = indexCount, StartIndex = startIndexLocation, BaseVertex = baseVertexLocation });
-		}
-
-		public void Draw(int vertexCount, int startVertexLocation)
-		{
-			Record(new DrawCall { VertexCount = vertexCount, StartVertex = startVertexLocation });
-		}
-
-		private void Record(DrawCall draw)
-		{
+			var draw = new DrawCall { IndexCount = indexCount, StartIndex = startIndexLocation, BaseVertex = baseVertexLocation };
 			var ia = draw.InputAssembler = InputAssembler.Clone();
 			draw.Rasterizer = Rasterizer.Clone();
 			draw.OutputMerger = OutputMerger.Clone();
@@ -125,8 +89,8 @@ namespace SharpDX.Direct3D11
 			draw.VertexConstants = VertexShader.ConstantBuffers.Select(b => b?.Read(0, out _, out _)).ToArray();
 			draw.PixelConstants = PixelShader.ConstantBuffers.Select(b => b?.Read(0, out _, out _)).ToArray();
 
-			var vertices = draw.Indexed ? Enumerable.Range(draw.StartIndex, draw.IndexCount).Select(i => ReadIndex(ia, i) + draw.BaseVertex).ToList()
-			                            : Enumerable.Range(draw.StartVertex, draw.VertexCount).ToList();
+			var indices = ia.IndexBuffer.GetBox(0).DataPointer + ia.IndexOffset;
+			var vertices = Enumerable.Range(startIndexLocation, indexCount).Select(i => (ushort)Marshal.ReadInt16(indices + i * 2) + baseVertexLocation).ToList();
 			int first = vertices.Count == 0 ? 0 : vertices.Min(), count = vertices.Count == 0 ? 0 : vertices.Max() - first + 1;
 			draw.VertexData = ia.VertexBuffers.Select(b =>
 			{
@@ -140,12 +104,6 @@ namespace SharpDX.Direct3D11
 			}).ToArray();
 			DrawCalls.Add(draw);
 		}
-
-		private static int ReadIndex(InputAssemblerStage ia, int i)
-		{
-			var p = ia.IndexBuffer.GetBox(0).DataPointer + ia.IndexOffset;
-			return ia.IndexFormat == Format.R32_UInt ? Marshal.ReadInt32(p + i * 4) : (ushort)Marshal.ReadInt16(p + i * 2);
-		}
 	}
 
 	public class InputAssemblerStage
@@ -158,8 +116,6 @@ namespace SharpDX.Direct3D11
 		public int IndexOffset { get; private set; }
 
 		public void SetVertexBuffers(int slot, VertexBufferBinding vertexBufferBinding) => VertexBuffers[slot] = vertexBufferBinding;
-
-		public void SetVertexBuffers(int firstSlot, params VertexBufferBinding[] vertexBufferBindings) => vertexBufferBindings.CopyTo(VertexBuffers, firstSlot);
 
 		public void SetIndexBuffer(Buffer indexBuffer, Format format, int offset)
 		{
@@ -200,8 +156,6 @@ namespace SharpDX.Direct3D11
 		public DepthStencilState DepthStencilState { get; set; }
 		public int DepthStencilReference { get; set; }
 
-		public void SetRenderTargets(RenderTargetView renderTargetView) => SetRenderTargets(null, renderTargetView);
-
 		public void SetRenderTargets(DepthStencilView depthStencilView, RenderTargetView renderTargetView)
 		{
 			DepthStencilView = depthStencilView;
@@ -228,19 +182,11 @@ namespace SharpDX.Direct3D11
 
 		public void Set(T shader) => Shader = shader;
 
-		public T Get() => Shader;
-
-		public void SetConstantBuffer(int slot, Buffer constantBuffer) => ConstantBuffers[slot] = constantBuffer;
-
 		public void SetConstantBuffers(int startSlot, params Buffer[] constantBuffers) => constantBuffers?.CopyTo(ConstantBuffers, startSlot);
 
 		public void SetShaderResource(int slot, ShaderResourceView resourceView) => ShaderResources[slot] = resourceView;
 
-		public void SetShaderResources(int startSlot, params ShaderResourceView[] resourceViews) => resourceViews.CopyTo(ShaderResources, startSlot);
-
 		public void SetSampler(int slot, SamplerState sampler) => Samplers[slot] = sampler;
-
-		public void SetSamplers(int startSlot, params SamplerState[] samplers) => samplers.CopyTo(Samplers, startSlot);
 
 		internal CommonShaderStage<T> Clone()
 		{
@@ -255,12 +201,9 @@ namespace SharpDX.Direct3D11
 	/// <summary>A draw call with the context's state when it was made.</summary>
 	public sealed class DrawCall
 	{
-		public bool Indexed { get; internal set; }
 		public int IndexCount { get; internal set; }
 		public int StartIndex { get; internal set; }
 		public int BaseVertex { get; internal set; }
-		public int VertexCount { get; internal set; }
-		public int StartVertex { get; internal set; }
 		public InputAssemblerStage InputAssembler { get; internal set; }
 		public RasterizerStage Rasterizer { get; internal set; }
 		public OutputMergerStage OutputMerger { get; internal set; }

@@ -9,11 +9,11 @@ namespace SharpDX.Direct3D11
 	[Flags] public enum CpuAccessFlags { None = 0, Write = 0x10000, Read = 0x20000 }
 	public enum ResourceUsage { Default = 0, Immutable = 1, Dynamic = 2, Staging = 3 }
 	[Flags] public enum ResourceOptionFlags { None = 0 }
-	public enum MapMode { Read = 1, Write = 2, ReadWrite = 3, WriteDiscard = 4, NoOverwrite = 5 }
-	[Flags] public enum MapFlags { None = 0, DoNotWait = 0x100000 }
+	public enum MapMode { Read = 1, WriteDiscard = 4, NoOverwrite = 5 }
+	[Flags] public enum MapFlags { None = 0 }
 	[Flags] public enum DepthStencilClearFlags { Depth = 1, Stencil = 2 }
-	[Flags] public enum DeviceCreationFlags { None = 0, SingleThreaded = 1, Debug = 2, BgraSupport = 0x20 }
-	public enum Filter { MinMagMipPoint = 0, MinMagPointMipLinear = 1, MinMagMipLinear = 0x15, Anisotropic = 0x55 }
+	[Flags] public enum DeviceCreationFlags { None = 0, Debug = 2 }
+	public enum Filter { MinMagPointMipLinear = 1, MinMagMipLinear = 0x15 }
 	public enum TextureAddressMode { Wrap = 1, Mirror = 2, Clamp = 3, Border = 4, MirrorOnce = 5 }
 	public enum Comparison { Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
 	public enum BlendOption
@@ -25,7 +25,7 @@ namespace SharpDX.Direct3D11
 	[Flags] public enum ColorWriteMaskFlags { None = 0, Red = 1, Green = 2, Blue = 4, Alpha = 8, All = 15 }
 	public enum DepthWriteMask { Zero = 0, All = 1 }
 	public enum StencilOperation { Keep = 1, Zero = 2, Replace = 3, IncrementAndClamp = 4, DecrementAndClamp = 5, Invert = 6, Increment = 7, Decrement = 8 }
-	public enum InputClassification { PerVertexData = 0, PerInstanceData = 1 }
+	public enum InputClassification { PerVertexData = 0 }
 
 	public struct BufferDescription
 	{
@@ -108,7 +108,6 @@ namespace SharpDX.Direct3D11
 
 	public struct BlendStateDescription
 	{
-		public bool AlphaToCoverageEnable, IndependentBlendEnable;
 		public RenderTargetBlendDescription[] RenderTarget;
 
 		public static BlendStateDescription Default()
