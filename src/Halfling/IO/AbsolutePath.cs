@@ -19,7 +19,7 @@ namespace Halfling.IO
 
 		public static AbsolutePath operator /(AbsolutePath basePath, Path relative) => new AbsolutePath(System.IO.Path.Combine(basePath, relative));
 
-		public static implicit operator string(AbsolutePath path) => path._path;
+		public static implicit operator string(AbsolutePath path) => path?._path;
 
 		public override string ToString() => _path;
 	}

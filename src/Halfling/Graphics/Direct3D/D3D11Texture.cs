@@ -291,8 +291,7 @@ namespace Halfling.Graphics.D3D11
 
 		public override IntVector2D GetMipLevelSize(int mipLevel)
 		{
-			_data.GetMipLevelData(mipLevel, out IntPtr _, out IntVector2D size, out int _, out int _);
-			return size;
+			return new IntVector2D(Math.Max(1, ActualSize.X >> mipLevel), Math.Max(1, ActualSize.Y >> mipLevel));
 		}
 
 		#endregion
