@@ -1,7 +1,7 @@
 namespace Halfling.IO
 {
 	/// <summary>
-	/// A file or folder path made absolute.
+	/// A fully qualified file system path.
 	/// </summary>
 	public class AbsolutePath
 	{
@@ -11,6 +11,15 @@ namespace Halfling.IO
 		{
 			_path = System.IO.Path.GetFullPath(path);
 		}
+
+		/// <summary>
+		/// The folder containing this path.
+		/// </summary>
+		public string Directory => System.IO.Path.GetDirectoryName(_path);
+
+		public static AbsolutePath operator /(AbsolutePath basePath, Path relative) => new AbsolutePath(System.IO.Path.Combine(basePath, relative));
+
+		public static implicit operator string(AbsolutePath path) => path?._path;
 
 		public override string ToString() => _path;
 	}
