@@ -31,7 +31,7 @@ namespace Halfling.Windows.D3D11
 		public event Action? SwapChainResizing;
 		public event Action? SwapChainResized;
 
-		public D3D11Window(object platform, WindowMode windowMode, IntVector2D windowedLocation, IntVector2D windowedSize,
+		public D3D11Window(Platform platform, WindowMode windowMode, IntVector2D windowedLocation, IntVector2D windowedSize,
 		                   ScreenMode fullScreenMode, bool maximized, VSyncMode vSync, AntialiasMode antialiasMode,
 		                   int adapterIndex, int monitorIndex, string caption, string? iconFile, bool ignoreDisplayDpi,
 		                   bool gfxDebug)
