@@ -274,6 +274,21 @@ internal class Win32Font : Font {
 		return this.GetFontInfo(pixelSize, style).LineHeight;
 	}
 
+	/// <inheritdoc />
+	public override void GetCharacterInfo(int pass, char c, out Rect uvRect, out IntVector2 baseSize, out GlyphPadding padding, out IntVector2 fullSize, int pixelSize = 16, FontStyle style = FontStyle.Regular) {
+		AtlasKey key = new(c, pass, this, pixelSize, style);
+		if (!this._glyphs.TryGetValue(key, out GlyphInfo? info)) {
+			this.AddCharacterToAtlas(c, pixelSize, style, pass, out Rect rect, out IntVector2 size, out GlyphPadding effectPadding);
+			info = new GlyphInfo(rect, size, effectPadding);
+			this._glyphs.Add(key, info);
+		}
+
+		uvRect = info.UVRect;
+		baseSize = info.BaseSize;
+		padding = info.EffectPadding;
+		fullSize = new IntVector2(baseSize.X + padding.Left + padding.Right, baseSize.Y + padding.Top + padding.Bottom);
+	}
+
 	/// <summary>
 	/// Adds a character to the texture atlas.
 	/// </summary>
@@ -390,7 +405,7 @@ internal class Win32Font : Font {
 		}
 		TextureData rtv;
 		using (BitmapLock lockBmp = BitmapLock.LockBitmap(bmp, ImageLockMode.ReadOnly)) {
-			rtv = new TextureData(lockBmp.Width, lockBmp.Height, 1, TextureFormat.RGBA8);
+			rtv = new TextureData(lockBmp.Width, lockBmp.Height, 1, TextureFormat.BGRA8);
 			lockBmp.CopyTo(rtv);
 		}
 		gfx.Dispose();
