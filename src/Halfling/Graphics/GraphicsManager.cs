@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Halfling.Geometry;
+using Halfling.Graphics.Text;
+using Halfling.Graphics.Text.Win32;
 using Halfling.Performance;
 using Halfling.Windows;
 
@@ -30,6 +32,7 @@ namespace Halfling.Graphics
 		public abstract TextureFactory Textures { get; }
 		public abstract ShaderFactory Shaders { get; }
 		public abstract GraphicsCapabilities Capabilities { get; }
+		public FontFactory Fonts { get; }
 
 		/// <summary>
 		/// The shader drawing uses when <see cref="Shader"/> is null: it multiplies the vertex colour by the
@@ -149,9 +152,15 @@ namespace Halfling.Graphics
 		{
 			_window = window;
 			_drawEnder = new DrawEnder(this);
+			Fonts = new Win32FontFactory(this);
 		}
 
-		public void Dispose() => Dispose(true);
+		public void Dispose()
+		{
+			foreach (var font in Fonts)
+				font.Dispose();
+			Dispose(true);
+		}
 
 		protected abstract void Dispose(bool disposing);
 

@@ -37,6 +37,8 @@ public abstract class Font : IDisposable {
 	/// </summary>
 	public Dictionary<char, char> ForceSameWidths { get; } = new();
 
+	internal FontFactory? Factory { get; set; }
+
 	#endregion
 
 	#region Instance Methods
@@ -64,6 +66,7 @@ public abstract class Font : IDisposable {
 	public abstract void GetCharacterInfo(int pass, char c, out Rect uvRect, out IntVector2 baseSize, out GlyphPadding padding, out IntVector2 fullSize, int pixelSize = 16, FontStyle style = FontStyle.Regular);
 
 	public void Dispose() {
+		this.Factory?.Remove(this);
 		this.Dispose(true);
 		GC.SuppressFinalize(this);
 	}

@@ -1,20 +1,10 @@
-using System.Collections;
-using System.Collections.Generic;
-
-
 namespace Halfling.Graphics.Text;
 
 
 /// <summary>
-/// Creates fonts and keeps the ones it created, so the graphics manager can dispose them.
+/// Creates fonts and keeps them until they are disposed.
 /// </summary>
-public abstract class FontFactory : IEnumerable<Font> {
-
-	#region Variables
-
-	private readonly List<Font> _fonts = new();
-
-	#endregion
+public abstract class FontFactory : GraphicsFactory<Font> {
 
 	#region Instance Methods
 
@@ -22,30 +12,23 @@ public abstract class FontFactory : IEnumerable<Font> {
 	/// Loads a font from font files (e.g. .ttf); the first font family in them is used.
 	/// </summary>
 	public Font Load(params string[] files) {
-		return this.Add(this.LoadImpl(files));
+		return this.Track(this.LoadImpl(files));
 	}
 
 	/// <summary>
 	/// Creates the system's generic sans-serif font.
 	/// </summary>
 	public Font CreateGeneric() {
-		return this.Add(this.CreateGenericImpl());
+		return this.Track(this.CreateGenericImpl());
 	}
 
-	private Font Add(Font font) {
-		this._fonts.Add(font);
-		return font;
+	private Font Track(Font font) {
+		font.Factory = this;
+		return this.Add(font);
 	}
 
 	protected abstract Font LoadImpl(params string[] files);
 	protected abstract Font CreateGenericImpl();
-
-	public IEnumerator<Font> GetEnumerator() {
-		return this._fonts.GetEnumerator();
-	}
-	IEnumerator IEnumerable.GetEnumerator() {
-		return this.GetEnumerator();
-	}
 
 	#endregion
 
