@@ -35,7 +35,7 @@ internal static class Program
 		}
 
 		using var font = gfx.Fonts.CreateGeneric();
-		Console.WriteLine($"Line height at 16 px: {font.GetLineHeight(16)}, kerning of 'AV': {font.GetKerning('A', 'V', 16)}");
+		Console.WriteLine($"Line height at 16 px: {font.GetLineHeight(16)}, kerning of 'AV': {font.GetKerningValue(0, 'A', 'V', 16)}");
 
 		using var audio = platform.CreateAudioManager();
 		var sound = audio.Sounds.CreateSound(new Halfling.Audio.SoundStream(new MemoryStream(Tone(44100, 0.3f))));
