@@ -28,6 +28,8 @@ namespace SharpDX.Direct3D11
 
 	public abstract class Resource : ComObject
 	{
+		// Bytes of a fixed pattern after each subresource; a write through a map that runs past the end changes them.
+		private const int Guard = 1024;
 		private IntPtr[] _memory = new IntPtr[0];
 		private int[] _pitch, _rows;
 		private int _elementBytes, _blockSize;
@@ -68,8 +70,9 @@ namespace SharpDX.Direct3D11
 				var (w, h) = size(i);
 				_pitch[i] = (w + _blockSize - 1) / _blockSize * _elementBytes;
 				_rows[i] = (h + _blockSize - 1) / _blockSize;
-				_memory[i] = Utilities.AllocateMemory(Math.Max(1, _pitch[i] * _rows[i]));
+				_memory[i] = Utilities.AllocateMemory(_pitch[i] * _rows[i] + Guard);
 				Utilities.ClearMemory(_memory[i], 0, _pitch[i] * _rows[i]);
+				Utilities.ClearMemory(_memory[i] + _pitch[i] * _rows[i], 0xCD, Guard);
 			}
 		}
 
@@ -102,6 +105,14 @@ namespace SharpDX.Direct3D11
 			CopyRows(source._memory[sourceSubresource] + s.Y * source._pitch[sourceSubresource] + s.X, source._pitch[sourceSubresource],
 			         dest._memory[destSubresource] + d.Y * dest._pitch[destSubresource] + d.X, dest._pitch[destSubresource],
 			         Math.Min(s.Bytes, d.Bytes), Math.Min(s.Rows, d.Rows));
+		}
+
+		internal void CheckGuard(int subresource)
+		{
+			var guard = new byte[Guard];
+			Utilities.Read(_memory[subresource] + _pitch[subresource] * _rows[subresource], guard, 0, Guard);
+			if (guard.Any(b => b != 0xCD))
+				throw new InvalidOperationException("A write through a map ran past the end of the subresource.");
 		}
 
 		internal byte[] Read(int subresource, out int pitch, out int rows)

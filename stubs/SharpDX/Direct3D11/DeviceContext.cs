@@ -24,6 +24,7 @@ namespace SharpDX.Direct3D11
 
 		public void UnmapSubresource(Resource resource, int subresource)
 		{
+			resource.CheckGuard(subresource);
 		}
 
 		public void UpdateSubresource(DataBox source, Resource resource, int subresource = 0, ResourceRegion? region = null)
