@@ -64,6 +64,11 @@ namespace Halfling.Audio
 		/// </summary>
 		protected void InvokePositionCallbacks(Time from, Time to)
 		{
+			if (from > to)
+			{
+				InvokePositionCallbacks(from, Time.MaxValue);
+				from = Time.MinValue;
+			}
 			for (int i = 0; i < _positionCallbacks.Count && _positionCallbacks[i].Position <= to; ++i)
 			{
 				if (_positionCallbacks[i].Position > from)

@@ -46,6 +46,16 @@ namespace Halfling.Tests.Audio
 		}
 
 		[Fact]
+		public void AGroupCreatedUnderASpedUpGroupTakesItsSpeed()
+		{
+			using var aud = new XA2AudioManager();
+			var music = aud.CreateAudioGroup("Music", aud.DefaultAudioGroup);
+			music.Speed = 2f;
+			var inst = aud.Play(aud.Sounds.LoadSound(WavFile(8000, 1f)), aud.CreateAudioGroup("Late", music));
+			Assert.Equal(2f, Voice(inst).FrequencyRatio);
+		}
+
+		[Fact]
 		public void NegativeValuesAreRefused()
 		{
 			using var aud = new XA2AudioManager();

@@ -35,6 +35,44 @@ namespace Halfling.Tests.Audio
 			Assert.Equal(new[] { 1, 2, 3, 4 }, order);
 		}
 
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void AnInstanceStoppedAndPlayedAgainFiresItsEarlyCallbacks(bool stream)
+		{
+			using var aud = new XA2AudioManager();
+			var sound = aud.Sounds.LoadSound(WavFile(8000, 1f), stream);
+			var inst = aud.Play(sound, null);
+			Assert.True(Until(aud, () => (float) inst.Position > 0.2f));
+			inst.Stop();
+			var again = aud.Play(sound, null);
+			Assert.Same(inst, again);
+			var fired = new List<string>();
+			again.AddPositionCallback(0.1f, () => fired.Add("a"));
+			again.AddPositionCallback(0.3f, () => fired.Add("b"));
+			Thread.Sleep(400);
+			aud.HandleEvents();
+			Assert.Equal(new[] { "a", "b" }, fired);
+			again.Stop();
+		}
+
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void ALoopingInstanceFiresTheCallbacksItPassesAtTheWrap(bool stream)
+		{
+			using var aud = new XA2AudioManager();
+			var inst = aud.Play(aud.Sounds.LoadSound(WavFile(8000, 1f), stream), null, loop: true);
+			int fired = 0;
+			inst.AddPositionCallback(0.9f, () => fired++);
+			Assert.True(Until(aud, () => (float) inst.Position > 0.8f));
+			Thread.Sleep(300);
+			aud.HandleEvents();
+			Assert.True((float) inst.Position < 0.5f);
+			Assert.Equal(1, fired);
+			inst.Stop();
+		}
+
 		[Fact]
 		public void SimpleSoundPausesSeeksLoopsAndFilters()
 		{

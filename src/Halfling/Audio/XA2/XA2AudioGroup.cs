@@ -90,6 +90,7 @@ namespace Halfling.Audio.XA2
 			{
 				SubmixVoice.SetOutputVoices(new VoiceSendDescriptor(aud.MasteringVoice));
 			}
+			UpdateTotalSpeed();
 			_aud.AddOwnedDisposable(this, out _weakReference);
 		}
 

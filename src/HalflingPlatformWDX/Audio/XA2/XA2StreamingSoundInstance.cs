@@ -173,6 +173,7 @@ namespace Halfling.Audio.XA2
 			_speed = speed;
 			_audioGroup = audioGroup;
 			_filter = filter;
+			_prevPosition = Time.MinValue;
 
 			AcquireSourceVoice();
 			UpdateVoiceVolume();
