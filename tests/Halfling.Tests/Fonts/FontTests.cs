@@ -121,6 +121,13 @@ namespace Halfling.Tests.Fonts
 		}
 
 		[Fact]
+		public void ControlCharactersTakeTheReplacementGlyph()
+		{
+			using var font = _gfx.Fonts.CreateGeneric();
+			Assert.Equal(Glyph(font, '\uFFFD'), Glyph(font, '\u0001'));
+		}
+
+		[Fact]
 		public void ForcedWidthsTakeTheOtherCharactersWidth()
 		{
 			using var font = _gfx.Fonts.CreateGeneric();

@@ -276,6 +276,7 @@ internal class Win32Font : Font {
 
 	/// <inheritdoc />
 	public override void GetCharacterInfo(int pass, char c, out Rect uvRect, out IntVector2 baseSize, out GlyphPadding padding, out IntVector2 fullSize, int pixelSize = 16, FontStyle style = FontStyle.Regular) {
+		ReplaceProblematicChars(ref c);
 		AtlasKey key = new(c, pass, this, pixelSize, style);
 		if (!this._glyphs.TryGetValue(key, out GlyphInfo? info)) {
 			this.AddCharacterToAtlas(c, pixelSize, style, pass, out Rect rect, out IntVector2 size, out GlyphPadding effectPadding);
