@@ -140,6 +140,17 @@ namespace Halfling.Tests.Graphics
 		}
 
 		[Fact]
+		public void RefusedWritesLeaveAStreamingArrayUploadInsideItsBuffer()
+		{
+			using var array = _gfx.CreateGraphicsArray(new[] { Q(0), Q(1), Q(2) }, PerformanceMode.DynamicCpuStreaming);
+			Assert.Throws<IndexOutOfRangeException>(() => array[3] = Q(3));
+			Assert.ThrowsAny<ArgumentException>(() => array.SetData(new[] { Q(4) }, 3));
+			using (_gfx.BeginDraw())
+				_gfx.Draw(array, 0, 3);
+			Assert.Equal(Bytes(Q(0), Q(1), Q(2)), Assert.Single(_f.Draws).VertexData[0]);
+		}
+
+		[Fact]
 		public void ImmutableArraysNeedData()
 		{
 			Assert.Throws<ArgumentException>(() => _gfx.CreateGraphicsArray<Quad>(2, PerformanceMode.Immutable));
@@ -199,6 +210,34 @@ namespace Halfling.Tests.Graphics
 			var ds = draw.OutputMerger.DepthStencilState.Description;
 			Assert.Equal((false, StencilOperation.Replace, (byte)0xFF, 5), ((bool)ds.IsDepthEnabled, ds.FrontFace.PassOperation, ds.StencilWriteMask, draw.OutputMerger.DepthStencilReference));
 			Assert.Equal(before, (_f.Context.VertexShader.Shader, _f.Context.OutputMerger.BlendState, _gfx.Transform));
+		}
+
+		[Fact]
+		public void AClipperThatTheViewportShiftsOffTheSurfaceClearsOnlyWhatItCovers()
+		{
+			using (_gfx.BeginDraw())
+			{
+				_gfx.Viewport = new IntRect(-10, -10, 200, 200);
+				_gfx.Clipper = new IntRect(0, 0, 160, 120);
+				_gfx.Clear(new Color(0, 0, 1), null, null);
+				_gfx.Viewport = null;
+				_gfx.Clipper = null;
+			}
+			Assert.Equal(new RawRectangle(-10, -10, 150, 110), Assert.Single(_f.Draws).Rasterizer.ScissorRectangle);
+		}
+
+		[Theory]
+		[InlineData(null, 0)]
+		[InlineData(0, 0xFF)]
+		public void ASlowClearWritesTheStencilOnlyWhenOneIsGiven(int? stencil, int writeMask)
+		{
+			using (_gfx.BeginDraw())
+			{
+				_gfx.Viewport = new IntRect(10, 10, 20, 20);
+				_gfx.Clear(null, null, (byte?)stencil);
+				_gfx.Viewport = null;
+			}
+			Assert.Equal(writeMask, Assert.Single(_f.Draws).OutputMerger.DepthStencilState.Description.StencilWriteMask);
 		}
 
 		[Fact]

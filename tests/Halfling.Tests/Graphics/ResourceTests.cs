@@ -75,6 +75,18 @@ SamplerState Tex_SS;
 		}
 
 		[Fact]
+		public unsafe void StreamingBlockCompressedTexturesUploadTheirBlocks()
+		{
+			using var data = new TextureData(8, 8, 1, TextureFormat.BC3);
+			using var tex = _gfx.Textures.Create(data, TextureSampleMode.Point, TextureUVMode.Wrap, TextureUVMode.Wrap, PerformanceMode.Streaming);
+			var blocks = (byte*)tex.GetUnsafeTempPointer(0, out _, false);
+			for (int i = 0; i < 64; i++)
+				blocks[i] = (byte)i;
+			tex.UploadHint();
+			Assert.Equal(Enumerable.Range(0, 64).Select(i => (byte)i), _f.Read(((ID3D11Texture)tex).ResourceView.Resource));
+		}
+
+		[Fact]
 		public void GpuOnlyTexturesRefuseCpuAccess()
 		{
 			using var tex = NewTexture(PerformanceMode.GPUOnly);

@@ -35,15 +35,15 @@ namespace Halfling.Graphics.D3D11
 			get => _data[index];
 			set
 			{
-				MarkDirty(index, index + 1);
 				_data[index] = value;
+				MarkDirty(index, index + 1);
 			}
 		}
 
 		public override void SetData(T[] data, int start)
 		{
-			MarkDirty(start, start + data.Length);
 			Array.Copy(data, 0, _data, start, data.Length);
+			MarkDirty(start, start + data.Length);
 		}
 
 		protected virtual void MarkDirty(int start, int end)

@@ -680,7 +680,7 @@ namespace Halfling.Graphics.D3D11
 
 			var fullSurface = new IntRect(IntVector2D.Zero, CurrentRenderSize);
 			if ((Viewport == null || Viewport.Value.Contains(fullSurface))
-			 && (Clipper == null || Clipper.Value.Contains(fullSurface)))
+			 && (Clipper == null || new IntRect(Clipper.Value.Location + (Viewport?.Location ?? IntVector2D.Zero), Clipper.Value.Size).Contains(fullSurface)))
 			{	// can use fast clear
 				if (color is not null)
 				{
@@ -709,7 +709,7 @@ namespace Halfling.Graphics.D3D11
 				TargetBlendMode = color is null ? TargetBlendMode.DisableWriting : TargetBlendMode.ReplaceNoBlend;
 				DepthBufferMode = new DepthBufferMode(false, depth is not null);
 				StencilBufferMode = new StencilBufferMode(0,
-				                                          stencil is 0 ? (byte)0 : (byte)0xFF,
+				                                          stencil is null ? (byte)0 : (byte)0xFF,
 				                                          stencil ?? 0,
 				                                          StencilComparison.Always,
 				                                          StencilModification.Replace);

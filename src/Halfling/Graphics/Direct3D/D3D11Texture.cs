@@ -321,8 +321,8 @@ namespace Halfling.Graphics.D3D11
 						for (int mipLevel = 0; mipLevel < MipLevels; mipLevel++)
 						{
 							DataBox texDataBox = _gfx.Context.MapSubresource(_tex2D, mipLevel, MapMode.WriteDiscard, MapFlags.None);
-							_data.GetMipLevelData(mipLevel, out IntPtr ptr, out IntVector2D mipSize, out int sourceSlicePitch, out int sourcePitch);
-							TextureData.CopyRect(ptr, sourcePitch, new IntRect(IntVector2D.Zero, mipSize), texDataBox.DataPointer, texDataBox.RowPitch, IntVector2D.Zero);
+							_data.GetMipLevelData(mipLevel, out IntPtr ptr, out IntVector2D _, out int sourceSlicePitch, out int sourcePitch);
+							TextureData.CopyRect(ptr, sourcePitch, new IntRect(0, 0, sourcePitch / 4, sourceSlicePitch / sourcePitch), texDataBox.DataPointer, texDataBox.RowPitch, IntVector2D.Zero);
 							_gfx.Context.UnmapSubresource(_tex2D, mipLevel);
 						}
 					}
