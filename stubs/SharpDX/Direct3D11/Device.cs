@@ -1,5 +1,6 @@
 // Stands in for the device, resources, views, states and shaders of the Windows-only SharpDX.Direct3D11 assembly
-// (d3d11.dll): resources hold process memory, one block per subresource (subresource = mip + slice * mipLevels).
+// (d3d11.dll): resources hold process memory, one block per subresource (subresource = mip + slice * mipLevels);
+// UnmapSubresource refuses a write that ran past the end of one.
 using System;
 using System.Linq;
 using SharpDX.D3DCompiler;
