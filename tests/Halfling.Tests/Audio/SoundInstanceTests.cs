@@ -93,6 +93,10 @@ namespace Halfling.Tests.Audio
 			Assert.Equal(2f * Mathx.Sin(0.1f * (float) System.Math.PI), Voice(inst).FilterParameters.Frequency, 5);
 			inst.Loop = false;
 			Assert.True(Until(aud, () => inst.IsStopped));
+
+			// A stopped instance has no voice to filter; the setter only stores the value
+			inst.Filter = null;
+			Assert.Null(inst.Filter);
 		}
 
 		[Fact]

@@ -63,14 +63,15 @@ namespace Halfling.Audio.Null
 			public override Sound LoadSound(Sound.CreationParameters createParams, string filePath, bool stream)
 			{
 				createParams.UniqueIdent = System.IO.Path.GetFullPath(filePath);
-				if (System.IO.Path.GetExtension(filePath) == ".ogg")
+				if (string.Equals(System.IO.Path.GetExtension(filePath), ".ogg", System.StringComparison.OrdinalIgnoreCase))
 				{
 					using (var reader = new NVorbis.VorbisReader(filePath))
 					{
 						return new NullSound(createParams, (float) reader.TotalTime.TotalSeconds);
 					}
 				}
-				using (var soundStream = new SoundStream(File.OpenRead(filePath)))
+				using (var file = File.OpenRead(filePath))
+				using (var soundStream = new SoundStream(file))
 				{
 					return new NullSound(createParams, soundStream.Duration);
 				}

@@ -76,6 +76,7 @@ namespace Halfling.Audio.XA2
 			catch (SharpDXException e)
 			{
 				Logger.Log("Could not create XAudio2 mastering voice: " + e.Message);
+				XAudio2.Dispose();
 				throw new AudioUnavailableException();
 			}
 
@@ -102,6 +103,7 @@ namespace Halfling.Audio.XA2
 					WaitHandle h = new ManualResetEvent(false);
 					_timer.Dispose(h);
 					h.WaitOne();
+					h.Dispose();
 					_timer = null;
 
 					// Stop all sound instances
@@ -141,6 +143,11 @@ namespace Halfling.Audio.XA2
 						}
 					}
 					_unusedSourceVoices.Clear();
+					while (_pendingUnusedSourceVoices.TryDequeue(out var pending))
+					{
+						pending.Value.DestroyVoice();
+						pending.Value.Dispose();
+					}
 					foreach (var streams in _unusedDataStreams.Values)
 					{
 						while (streams.Count > 0 && streams.TryDequeue(out var stream))

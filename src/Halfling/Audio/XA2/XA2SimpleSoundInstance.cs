@@ -145,11 +145,17 @@ namespace Halfling.Audio.XA2
 			get { return _filter; }
 			set
 			{
-				if (_filter != value)
+				lock (_lockObj)
 				{
-					_filter = value;
-					var apiParams = value.ToXAudio2(_sourceVoice.VoiceDetails.InputSampleRate);
-					_sourceVoice.SetFilterParameters(apiParams);
+					if (_filter != value)
+					{
+						_filter = value;
+						if (_sourceVoice != null)
+						{
+							var apiParams = value.ToXAudio2(_sourceVoice.VoiceDetails.InputSampleRate);
+							_sourceVoice.SetFilterParameters(apiParams);
+						}
+					}
 				}
 			}
 		}

@@ -9,7 +9,7 @@ namespace Halfling.Audio.XA2
 		{
 			createParams.UniqueIdent = System.IO.Path.GetFullPath(filePath);
 
-			if (Path.GetExtension(filePath) == ".ogg")
+			if (string.Equals(Path.GetExtension(filePath), ".ogg", System.StringComparison.OrdinalIgnoreCase))
 			{
 				if (!stream)
 				{
@@ -22,18 +22,26 @@ namespace Halfling.Audio.XA2
 			}
 			else
 			{
-				if (!stream)
+				var file = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16,
+						FileOptions.SequentialScan);
+				try
 				{
-					return new XA2SimpleSound(new SoundStream(new FileStream(filePath, FileMode.Open, FileAccess.Read,
-							FileShare.Read, 1 << 16, FileOptions.SequentialScan)), createParams, true);
+					if (!stream)
+					{
+						return new XA2SimpleSound(new SoundStream(file), createParams, true);
+					}
+					else
+					{
+						// SoundStream is not thread safe; concurrency may cause an issue with multiple streaming sounds
+						// sharing a single stream
+						var ss = new SoundStream(file);
+						return new XA2StreamingSound(ss, createParams, true);
+					}
 				}
-				else
+				catch
 				{
-					// SoundStream is not thread safe; concurrency may cause an issue with multiple streaming sounds
-					// sharing a single stream
-					var ss = new SoundStream(new FileStream(filePath, FileMode.Open, FileAccess.Read,
-							FileShare.Read, 1 << 16, FileOptions.SequentialScan));
-					return new XA2StreamingSound(ss, createParams, true);
+					file.Dispose();
+					throw;
 				}
 			}
 		}

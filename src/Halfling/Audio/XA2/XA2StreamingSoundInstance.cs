@@ -123,11 +123,17 @@ namespace Halfling.Audio.XA2
 			get { return _filter; }
 			set
 			{
-				if (_filter != value)
+				lock (_lockObj)
 				{
-					_filter = value;
-					var apiParams = value.ToXAudio2(_sourceVoice.VoiceDetails.InputSampleRate);
-					_sourceVoice.SetFilterParameters(apiParams);
+					if (_filter != value)
+					{
+						_filter = value;
+						if (_sourceVoice != null)
+						{
+							var apiParams = value.ToXAudio2(_sourceVoice.VoiceDetails.InputSampleRate);
+							_sourceVoice.SetFilterParameters(apiParams);
+						}
+					}
 				}
 			}
 		}
@@ -230,14 +236,6 @@ namespace Halfling.Audio.XA2
 					FreeBuffer(_nextBufferIdx);
 				}
 
-				// Open the next stream buffer
-				if (_bufferStreams[_nextBufferIdx] == null)
-				{
-					_bufferStreams[_nextBufferIdx] = _aud.AllocDataStream(STREAMING_BUFFER_SIZE);
-					_bufferIsStreamEof[_nextBufferIdx] = false;
-				}
-				var stream = _bufferStreams[_nextBufferIdx];
-
 				// Anything left to load?
 				if (_nextStreamSampleIdx == _sound.TotalSamples || _unqueuedEof)
 				{
@@ -252,6 +250,15 @@ namespace Halfling.Audio.XA2
 						break;
 					}
 				}
+
+				// Open the next stream buffer
+				if (_bufferStreams[_nextBufferIdx] == null)
+				{
+					_bufferStreams[_nextBufferIdx] = _aud.AllocDataStream(STREAMING_BUFFER_SIZE);
+					_bufferIsStreamEof[_nextBufferIdx] = false;
+				}
+				var stream = _bufferStreams[_nextBufferIdx];
+
 				// Start with filling the stream totally, then mark EOF state (important if streaming is slower than
 				// playing)
 				while (true)
@@ -300,8 +307,7 @@ namespace Halfling.Audio.XA2
 			// Translate buffer context to data stream
 			var stream = GetBufferStreamByContext(buf.Context);
 
-			// If this buffer ended a stream, release it; otherwise, hold on to it
-			// Return immediately on EOF only if multiple streaming buffers are in use
+			// Release the data stream; the buffer re-filling algorithm allocates a stream for the slot again
 			if (_bufferIsStreamEof[bufIdx])
 			{
 				// The buffer can be re-used and new data allocated to it by the buffer re-filling algorithm
@@ -311,6 +317,7 @@ namespace Halfling.Audio.XA2
 			{
 				// Record the identity of the data streams so our buffer-return code will work
 				buf.Context = stream.DataPointer;
+				_aud.ReleaseDataStream(stream);
 			}
 
 			// Clear the buffer identifier and data stream to indicate they are unused
@@ -416,15 +423,19 @@ namespace Halfling.Audio.XA2
 			{
 				if (_sourceVoice != null)
 				{
-					_sourceVoice.FlushSourceBuffers();
-					for (int i = 0; i < STREAMING_BUFFER_COUNT; i++)
+					// Free the buffers the voice has played; the ones still queued move to the front, in order
+					int played = _nextBufferIdx - _sourceVoice.State.BuffersQueued;
+					for (int i = 0; i < played; i++)
 					{
-						if (_buffers[i] != null)
-						{
-							FreeBuffer(i);
-						}
+						FreeBuffer(i);
 					}
-					_nextBufferIdx = 0;
+					_nextBufferIdx -= played;
+					Array.Copy(_buffers, played, _buffers, 0, _nextBufferIdx);
+					Array.Copy(_bufferStreams, played, _bufferStreams, 0, _nextBufferIdx);
+					Array.Copy(_bufferIsStreamEof, played, _bufferIsStreamEof, 0, _nextBufferIdx);
+					Array.Clear(_buffers, _nextBufferIdx, played);
+					Array.Clear(_bufferStreams, _nextBufferIdx, played);
+					Array.Clear(_bufferIsStreamEof, _nextBufferIdx, played);
 					QueueNextBuffers();
 				}
 			}

@@ -140,13 +140,16 @@ namespace Halfling.Audio.XA2
 			}
 			set
 			{
-				if(value != _filter)
+				lock(_lockObj)
 				{
-					_filter = value;
-					if(_sourceVoice != null)
+					if(value != _filter)
 					{
-						var xa2Filter = value.ToXAudio2(_sourceVoice.VoiceDetails.InputSampleRate);
-						_sourceVoice.SetFilterParameters(xa2Filter);
+						_filter = value;
+						if(_sourceVoice != null)
+						{
+							var xa2Filter = value.ToXAudio2(_sourceVoice.VoiceDetails.InputSampleRate);
+							_sourceVoice.SetFilterParameters(xa2Filter);
+						}
 					}
 				}
 			}
