@@ -76,6 +76,14 @@ namespace Halfling.Tests.Fonts
 					Assert.Equal(Pattern(x + 1, y + 1), PixelOf(part, x + 1, y));
 				}
 			Assert.Equal(Pattern(3, 2), PixelOf(whole, 3, 2));
+
+			// A destination in another pixel format keeps the pixels outside the copied rectangle
+			using var rgb = new Bitmap(4, 3, PixelFormat.Format24bppRgb);
+			using (var g = System.Drawing.Graphics.FromImage(rgb))
+				g.Clear(Color.Red);
+			source.CopyTo(new IntRect(1, 1, 3, 2), rgb, new IntVector2D(1, 0));
+			Assert.Equal(Color.Red.ToArgb(), rgb.GetPixel(0, 2).ToArgb());
+			Assert.Equal(Pattern(1, 1), PixelOf(rgb, 1, 0));
 		}
 
 		[Theory]

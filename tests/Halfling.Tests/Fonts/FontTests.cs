@@ -164,6 +164,9 @@ namespace Halfling.Tests.Fonts
 
 			Assert.Equal(0, CoveredPixels(font, PixelRect(font, Glyph(font, ' ').Uv)));
 			Assert.True(CoveredPixels(font, PixelRect(font, Glyph(font, ' ', FontStyle.Underline).Uv)) > 0);
+			// An underlined tab, like a plain one, is about four spaces wide
+			int space = Glyph(font, ' ', FontStyle.Underline).Size.X;
+			Assert.InRange(Glyph(font, '\t', FontStyle.Underline).Size.X, 2 * space, 4 * space);
 		}
 
 		[Fact]

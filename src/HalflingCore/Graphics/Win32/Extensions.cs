@@ -32,7 +32,7 @@ public static class Extensions {
 	/// <param name="destLocation">The location in the destination bitmap to start copying at.</param>
 	public static void CopyTo(this Bitmap source, Bitmap dest, IntVector2 destLocation = default) {
 		using BitmapLock lock1 = source.Lock(ImageLockMode.ReadOnly);
-		using BitmapLock lock2 = dest.Lock(ImageLockMode.WriteOnly);
+		using BitmapLock lock2 = dest.Lock(ImageLockMode.ReadWrite);
 		lock1.CopyTo(lock2, destLocation);
 	}
 	/// <summary>
@@ -44,7 +44,7 @@ public static class Extensions {
 	/// <param name="destLocation">The location in the destination bitmap to start copying at.</param>
 	public static void CopyTo(this Bitmap source, IntRect sourceRect, Bitmap dest, IntVector2 destLocation) {
 		using BitmapLock lock1 = source.Lock(ImageLockMode.ReadOnly);
-		using BitmapLock lock2 = dest.Lock(ImageLockMode.WriteOnly);
+		using BitmapLock lock2 = dest.Lock(ImageLockMode.ReadWrite);
 		lock1.CopyTo(sourceRect, lock2, destLocation);
 	}
 

@@ -226,6 +226,9 @@ internal class Win32Font : Font {
 			if (!this._leaveFamilyUndisposed)
 				this._family.Dispose();
 
+			foreach (FontInfo info in this._sysFonts.Values)
+				info.Font.Dispose();
+
 			this._fontCollection?.Dispose();
 			this._atlas.Texture.Dispose();
 		}
@@ -338,10 +341,11 @@ internal class Win32Font : Font {
 
 		AtlasKey key = new(c, pass, this, pixelSize, style);
 
-		if (!this._atlas.AddImage(key, td, fullRect))
-			throw new InvalidOperationException("Unable to add character to the font atlas. The atlas is probably full.");
-
+		bool added = this._atlas.AddImage(key, td, fullRect);
 		td.Dispose();
+
+		if (!added)
+			throw new InvalidOperationException("Unable to add character to the font atlas. The atlas is probably full.");
 
 		uvRect = this._atlas.GetUVRect(key);
 	}
@@ -380,7 +384,7 @@ internal class Win32Font : Font {
 			pixelSize = measureSize;
 			lineHeight = fontStyle == FontStyle.Regular ? pixelSize.Y : TextRenderer.MeasureText(gfx, cacheStr, this.GetFontInfo(fontSize, FontStyle.Regular).Font, bigSize, FLAGS).Height;
 
-			if (c == '\t')
+			if (c == '\t' && !visibleWhitespace)
 				pixelSize.X *= 4;
 			if ((fontStyle & FontStyle.Italic) != 0 && !char.IsWhiteSpace(c))
 				pixelSize.X += (int)Mathx.Ceiling(fontSize * ITALICS_RATIO);
