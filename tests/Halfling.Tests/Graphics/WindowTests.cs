@@ -103,7 +103,6 @@ namespace Halfling.Tests.Graphics
 				Assert.Equal(720, win.BackBuffer!.Description.Height);
 			}
 			Assert.Throws<ArgumentException>(() => GraphicsFixture.NewWindow(WindowMode.FULLSCREEN, new ScreenMode(1280, 720, 75)));
-			Application.OpenForms.Cast<Form>().Last().Dispose();
 		}
 	}
 }

@@ -1097,6 +1097,7 @@ namespace Halfling.Graphics.D3D11
 				indexBuffer = new Buffer(Device, bufPtr, desc);
 				MemoryTools.DeallocAligned(bufPtrToFree);
 				_indexBuffers.Add(primInfo, indexBuffer);
+				_toDispose.Add(indexBuffer);
 			}
 			return indexBuffer;
 		}

@@ -50,7 +50,13 @@ namespace Halfling.Windows.D3D11
 				mode = output.GetDisplayModeList(Format.B8G8R8A8_UNorm, DisplayModeEnumerationFlags.None)
 				             .FirstOrDefault(m => m.ToScreenMode().Equals(fullScreenMode));
 				if (mode.Width == 0)
+				{
+					Device.Dispose();
+					_adapter.Dispose();
+					_factory.Dispose();
+					base.Dispose(true);
 					throw new ArgumentException("The monitor does not support this screen mode.", nameof(fullScreenMode));
+				}
 			}
 			int samples = (int)antialiasMode;
 			SwapChain = new SwapChain(_factory, Device, new SwapChainDescription

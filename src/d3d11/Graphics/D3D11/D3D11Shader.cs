@@ -98,6 +98,8 @@ namespace Halfling.Graphics.D3D11 {
                 using (var include = new IncludeHandler(this, pixelEntryPoint, searchFolder)) {
                     CompilationResult pixResult = ShaderBytecode.CompileFromFile(filepath, pixelEntryPoint, "ps_" + profileSuffix, FLAGS, EffectFlags.None, GetShaderMacros("PS_", featureLvl), include);
                     if (pixResult.HasErrors || pixResult.ResultCode.Failure || pixResult.Bytecode == null) {
+                        vertSr.Dispose();
+                        Dispose();
                         throw new ShaderCompileException(filepath, pixelEntryPoint, pixResult.Message);
                     }
                     if (!string.IsNullOrEmpty(pixResult.Message)) {
@@ -110,10 +112,15 @@ namespace Halfling.Graphics.D3D11 {
                 }
             }
 
-            VerifyShaderCompatibility(vertSr, pixSr);
-
-            vertSr.Dispose();
-            pixSr.Dispose();
+            try {
+                VerifyShaderCompatibility(vertSr, pixSr);
+            } catch {
+                Dispose();
+                throw;
+            } finally {
+                vertSr.Dispose();
+                pixSr.Dispose();
+            }
         }
 
         /// <summary>
@@ -159,6 +166,8 @@ namespace Halfling.Graphics.D3D11 {
             {
                 CompilationResult pixResult = ShaderBytecode.Compile(textBytes, pixelEntryPoint, "ps_" + profileSuffix, FLAGS, EffectFlags.None, GetShaderMacros("PS_", featureLvl), null, "unknown");
                 if (pixResult.HasErrors || pixResult.ResultCode.Failure || pixResult.Bytecode == null) {
+                    vertSr.Dispose();
+                    Dispose();
                     throw new ShaderCompileException(pixelEntryPoint, pixResult.Message);
                 }
                 _pixShader = new PixelShader(gfx.Device, pixResult.Bytecode, null);
@@ -167,10 +176,15 @@ namespace Halfling.Graphics.D3D11 {
                 ProcessShaderConstants(gfx.Device, pixSr, ref _pixBufs, SubShaderType.Pixel);
             }
 
-            VerifyShaderCompatibility(vertSr, pixSr);
-
-            vertSr.Dispose();
-            pixSr.Dispose();
+            try {
+                VerifyShaderCompatibility(vertSr, pixSr);
+            } catch {
+                Dispose();
+                throw;
+            } finally {
+                vertSr.Dispose();
+                pixSr.Dispose();
+            }
         }
         #endregion
 
@@ -628,7 +642,7 @@ namespace Halfling.Graphics.D3D11 {
                 }
             }
             public void UpdateSamplerState(D3D11GraphicsManager gfx, DeviceContext dc) {
-                SamplerState SS = _boundTexture.GetSamplerState();
+                SamplerState SS = _boundTexture?.GetSamplerState();
                 if (_boundSampler != SS) {
                     _boundSampler = SS;
                     if (_hasVert) {
