@@ -7,7 +7,6 @@ using Halfling.Graphics.Win32;
 using RawImage = System.Drawing.Image;
 using RawPoint = System.Drawing.Point;
 using RawColor = System.Drawing.Color;
-using TextureManippings = System.Drawing.Imaging.ImageLockMode;
 
 
 namespace Halfling.Windows.Win32;
@@ -28,7 +27,7 @@ internal static class Extensions {
 
 		Bitmap b = new(td.PixelSize.X, td.PixelSize.Y);
 
-		using (BitmapLock l = b.Lock(TextureManippings.WriteOnly))
+		using (BitmapLock l = b.Lock(ImageLockMode.WriteOnly))
 			l.CopyFrom(td, IntVector2.Zero);
 
 		return b;
