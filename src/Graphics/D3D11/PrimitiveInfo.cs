@@ -190,7 +190,7 @@ namespace Halfling.Graphics.D3D11
             this.PrimitiveByteSize = Marshal.SizeOf(type);
             this.TotalIndexCount = this.UnderlyingCount * underlyingVertexCount;
             this.TotalVertexCount = this.PrimitiveByteSize / this.VertexByteSize;
-            this.IndexBufferPrimitives = 0xffff / this.TotalIndexCount;
+            this.IndexBufferPrimitives = D3D11GraphicsManager.INDEX_BUFFER_COUNT / this.TotalIndexCount;
 
             this.IndexPattern = attr.IndexPattern;
             if (this.IndexPattern.Length != this.TotalIndexCount)

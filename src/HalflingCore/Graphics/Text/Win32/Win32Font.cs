@@ -210,7 +210,7 @@ internal class Win32Font : Font {
 		if (family is null)
 			throw new ArgumentNullException(nameof(family));
 
-		this._atlas = new DynamicTextureAtlas<AtlasKey>(gfx, new IntVector2(DEFAULT_ATLAS_WIDTH, DEFAULT_ATLAS_HEIGHT), 1, TextureSampleMode.Point);
+		this._atlas = new DynamicTextureAtlas<AtlasKey>(gfx, new IntVector2(DEFAULT_ATLAS_WIDTH, DEFAULT_ATLAS_HEIGHT), DEFAULT_ATLAS_PADDING, TextureSampleMode.Point);
 
 		this._family = family;
 		this._leaveFamilyUndisposed = leaveFamilyUndisposed;
