@@ -252,7 +252,7 @@ namespace Halfling.Graphics.D3D11
 					UpdateDirtyStates(primInfo);
 				}
 			}
-			var ptr = (T*)((IntPtr)_dynamicVBufferMapBasePtr + _dynamicBytesRendered + _dynamicBytesQueued);
+			var ptr = (T*)(_dynamicVBufferMapBasePtr + _dynamicBytesRendered + _dynamicBytesQueued);
 			*ptr = primitive;
 			_dynamicBytesQueued += sizeof(T);
 		}
@@ -1110,8 +1110,7 @@ namespace Halfling.Graphics.D3D11
 			{
 				var blendDesc = BlendStateDescription.Default();
 				blendDesc.RenderTarget![0].RenderTargetWriteMask = tbm.ChannelWriteMask;
-				ref var ref0 = ref blendDesc.RenderTarget[0];
-				ref0.IsBlendEnabled = tbm.ChannelWriteMask != 0
+				blendDesc.RenderTarget[0].IsBlendEnabled = tbm.ChannelWriteMask != 0
 				                   && (tbm.SourceRgbFactor != BlendFactor.One
 				                    || tbm.DestRgbFactor != BlendFactor.Zero
 				                    || (tbm.RgbOperator != BlendOperator.Add

@@ -237,9 +237,7 @@ namespace Halfling.Graphics.D3D11 {
             return _constantsByIdAndType[(id, type)];
         }
         public override bool TryGetConstant(ShaderConstantID id, ShaderConstantType type, out ShaderConstant sc) {
-            bool b = _constantsByIdAndType.TryGetValue((id, type), out ShaderConstant q);
-            sc = q;
-            return b;
+            return _constantsByIdAndType.TryGetValue((id, type), out sc);
         }
         public override bool DefinesConstant(ShaderConstantID id, ShaderConstantType type) {
             return _constantsByIdAndType.ContainsKey((id, type));

@@ -259,14 +259,13 @@ internal class Win32Font : Font {
 		ReplaceProblematicChars(ref c2);
 
 		FontInfo fontInfo = this.GetFontInfo(pixelSize, style);
-		(char key1, char key2) = (c1.Value, c2);
-		if (!fontInfo.KerningPairs.TryGetValue((key1, key2), out int adjustment)) {
+		if (!fontInfo.KerningPairs.TryGetValue((c1.Value, c2), out int adjustment)) {
 			this.GetCharacterInfo(pass, c1.Value, out _, out IntVector2 size1, out _, out _, pixelSize, style);
 			this.GetCharacterInfo(pass, c2, out _, out IntVector2 size2, out _, out _, pixelSize, style);
 			int minWidth = size1.X + size2.X;
 			int chosenWidth = this.MeasureTotalCharacterPairWidth(style, pixelSize, c1.Value, c2);
 			adjustment = chosenWidth - minWidth;
-			fontInfo.KerningPairs.Add((key1, key2), adjustment);
+			fontInfo.KerningPairs.Add((c1.Value, c2), adjustment);
 		}
 
 		return adjustment;
