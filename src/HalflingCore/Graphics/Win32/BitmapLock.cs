@@ -129,8 +129,8 @@ public class BitmapLock : IDisposable {
 			throw new ArgumentNullException(nameof(source));
 
 		IntVector2 sourcePixelSize = source.GetPixelSize(sourceMipLevel);
-		IntRect sourceRect_ = new(0, 0, sourcePixelSize.X, sourcePixelSize.Y);
-		if (!sourceRect_.Contains(in sourceRect))
+		IntRect sourceBounds = new(0, 0, sourcePixelSize.X, sourcePixelSize.Y);
+		if (!sourceBounds.Contains(in sourceRect))
 			throw new ArgumentOutOfRangeException(nameof(sourceRect));
 
 		IntRect thisRect = new(0, 0, this.Width, this.Height);

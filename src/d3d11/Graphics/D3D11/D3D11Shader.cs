@@ -522,8 +522,8 @@ namespace Halfling.Graphics.D3D11 {
 
             public unsafe void UpdateDirtyState(D3D11GraphicsManager gfx, DeviceContext dc) {
                 if (IsDirty) {
-                    void* ptr1 = (void*)dc.MapSubresource(Buffer, 0, MapMode.WriteDiscard, MapFlags.None).DataPointer;
-                    Unsafe.CopyBlock(ptr1, (void*)_data, (uint)_bytes);
+                    void* mapped = (void*)dc.MapSubresource(Buffer, 0, MapMode.WriteDiscard, MapFlags.None).DataPointer;
+                    Unsafe.CopyBlock(mapped, (void*)_data, (uint)_bytes);
                     dc.UnmapSubresource(Buffer, 0);
                     IsDirty = false;
                 }
@@ -640,14 +640,14 @@ namespace Halfling.Graphics.D3D11 {
                 }
             }
             public void UpdateSamplerState(D3D11GraphicsManager gfx, DeviceContext dc) {
-                SamplerState SS = _boundTexture?.GetSamplerState();
-                if (_boundSampler != SS) {
-                    _boundSampler = SS;
+                SamplerState sampler = _boundTexture?.GetSamplerState();
+                if (_boundSampler != sampler) {
+                    _boundSampler = sampler;
                     if (_hasVert) {
-                        dc.VertexShader.SetSampler(_vertSamplerSlot, SS);
+                        dc.VertexShader.SetSampler(_vertSamplerSlot, sampler);
                     }
                     if (_hasPix) {
-                        dc.PixelShader.SetSampler(_pixSamplerSlot, SS);
+                        dc.PixelShader.SetSampler(_pixSamplerSlot, sampler);
                     }
                 }
             }

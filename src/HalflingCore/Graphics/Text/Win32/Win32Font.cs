@@ -90,7 +90,7 @@ internal class Win32Font : Font {
 
 		public readonly char Char;
 		public readonly int Pass;
-		public readonly Win32Font font;
+		public readonly Win32Font Font;
 		public readonly int PixelSize;
 		public readonly FontStyle Style;
 
@@ -101,7 +101,7 @@ internal class Win32Font : Font {
 		public AtlasKey(char chr, int pass, Win32Font font, int pixelSize, FontStyle style) {
 			this.Char = chr;
 			this.Pass = pass;
-			this.font = font;
+			this.Font = font;
 			this.PixelSize = pixelSize;
 			this.Style = style;
 		}
@@ -116,7 +116,7 @@ internal class Win32Font : Font {
 		}
 		/// <inheritdoc />
 		public bool Equals(AtlasKey other) {
-			return this.Char == other.Char && this.Pass == other.Pass && ReferenceEquals(this.font, other.font) && this.PixelSize == other.PixelSize && this.Style == other.Style;
+			return this.Char == other.Char && this.Pass == other.Pass && ReferenceEquals(this.Font, other.Font) && this.PixelSize == other.PixelSize && this.Style == other.Style;
 		}
 
 		/// <inheritdoc />
@@ -128,7 +128,7 @@ internal class Win32Font : Font {
 			hashCode *= 23;
 			hashCode += this.Pass.GetHashCode();
 			hashCode *= 23;
-			hashCode += this.font?.GetHashCode() ?? 0;
+			hashCode += this.Font?.GetHashCode() ?? 0;
 			hashCode *= 23;
 			hashCode += this.PixelSize.GetHashCode();
 			hashCode *= 23;
