@@ -51,10 +51,7 @@ namespace Halfling.Windows.D3D11
 				             .FirstOrDefault(m => m.ToScreenMode().Equals(fullScreenMode));
 				if (mode.Width == 0)
 				{
-					Device.Dispose();
-					_adapter.Dispose();
-					_factory.Dispose();
-					base.Dispose(true);
+					Dispose(true);
 					throw new ArgumentException("The monitor does not support this screen mode.", nameof(fullScreenMode));
 				}
 			}
@@ -113,11 +110,11 @@ namespace Halfling.Windows.D3D11
 			if (!_disposed && disposing)
 			{
 				Form.ClientSizeChanged -= OnClientSizeChanged;
-				if (SwapChain.IsFullScreen)
+				if (SwapChain?.IsFullScreen == true)
 					SwapChain.SetFullscreenState(false, null);
 				BackBuffer?.Dispose();
 				BackBuffer = null;
-				SwapChain.Dispose();
+				SwapChain?.Dispose();
 				Device.Dispose();
 				_adapter.Dispose();
 				_factory.Dispose();
