@@ -112,15 +112,7 @@ namespace Halfling.Graphics.D3D11 {
                 }
             }
 
-            try {
-                VerifyShaderCompatibility(vertSr, pixSr);
-            } catch {
-                Dispose();
-                throw;
-            } finally {
-                vertSr.Dispose();
-                pixSr.Dispose();
-            }
+            VerifyAndReleaseReflections(vertSr, pixSr);
         }
 
         /// <summary>
@@ -176,15 +168,7 @@ namespace Halfling.Graphics.D3D11 {
                 ProcessShaderConstants(gfx.Device, pixSr, ref _pixBufs, SubShaderType.Pixel);
             }
 
-            try {
-                VerifyShaderCompatibility(vertSr, pixSr);
-            } catch {
-                Dispose();
-                throw;
-            } finally {
-                vertSr.Dispose();
-                pixSr.Dispose();
-            }
+            VerifyAndReleaseReflections(vertSr, pixSr);
         }
         #endregion
 
@@ -364,6 +348,21 @@ namespace Halfling.Graphics.D3D11 {
         #endregion
 
         #region Private Methods
+        /// <summary>
+        /// Verifies that the two stages fit, disposing the shader when they do not; the reflections are disposed either way.
+        /// </summary>
+        private void VerifyAndReleaseReflections(ShaderReflection vertSr, ShaderReflection pixSr) {
+            try {
+                VerifyShaderCompatibility(vertSr, pixSr);
+            } catch {
+                Dispose();
+                throw;
+            } finally {
+                vertSr.Dispose();
+                pixSr.Dispose();
+            }
+        }
+
         private void VerifyShaderCompatibility(ShaderReflection vertSr, ShaderReflection pixSr) {
             ShaderDescription vertSrDes = vertSr.Description;
             ShaderDescription pixSrDes = pixSr.Description;
